@@ -44,7 +44,7 @@ namespace Network
     public class Client : IF_Client
     {
         #region  *** Log ***
-        private string m_log_text = "";
+        [ThreadStatic] private static string m_log_text; // 每个线程各自的日志文本
         private readonly string m_log_cate = "NET_CLIENT"; // 日志分类
         private readonly string m_log_flag = "S"; // T 事件 R 请求 ... Single
         private readonly byte m_log_target = 5; // Console | File
@@ -53,6 +53,7 @@ namespace Network
 
         private ArrayList m_connect_list = new ArrayList();
         private bool m_auto_reconnect_running = false; // 自动重连线程是否正在运行
+        private System.Threading.Thread m_thread_auto_reconnect; // 当前的自动重连线程
 
         /// <summary>
         /// 连接信息事件处理
@@ -83,16 +84,16 @@ namespace Network
                 if (!m_auto_reconnect_running)
                 {
                     m_auto_reconnect_running = true;
-                    System.Threading.Thread thread_auto_reconnect = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadAutoReconnect));
-                    thread_auto_reconnect.Start();
+                    m_thread_auto_reconnect = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadAutoReconnect));
+                    m_thread_auto_reconnect.Start();
                 }
 
                 TcpClient tcp_client = new TcpClient { SendBufferSize = send_buff_size, ReceiveBufferSize = recv_buff_size };
                 Connection connection = new Connection(tcp_client, node_type);
                 connection.InitForAutoReconnect(address, port, auto_reconnect, send_buff_size, recv_buff_size);
                 AsyncCallback aCallback = new AsyncCallback(ConnectCallback);
-                // The connection is not added to m_connect_list until ConnectCallback succeeds. If
-                // the first connect fails, the connection is never retried.
+                // The connection is added to m_connect_list by ConnectCallback. If the first connect
+                // fails, it is added only with auto_reconnect on, and then retried like a dropped one.
                 tcp_client.BeginConnect(address, port, aCallback, connection);
             }
             catch (Exception e)
@@ -107,7 +108,7 @@ namespace Network
         private void ThreadAutoReconnect()
         {
             m_logger.LogMulti(LogLevel.INFO, m_log_cate, "客户端 自动重连线程 启动。", m_log_target, m_log_flag);
-            while (m_auto_reconnect_running)
+            while (m_auto_reconnect_running && m_thread_auto_reconnect == System.Threading.Thread.CurrentThread)
             {
                 try
                 {
@@ -125,12 +126,14 @@ namespace Network
                         foreach (object obj in m_connect_list)
                         {
                             Connection con = obj as Connection;
-                            // A TcpClient cannot be reused after Close, so each retry creates a
+                            // A TcpClient cannot be reused after Close, so each retry closes the old
+                            // one, which also ends a connect still pending on it, and creates a
                             // new one with the saved buffer sizes. m_is_reconnect stops
                             // ConnectCallback from adding the connection to the list a second
                             // time.
                             if (con.m_available == false && con.m_auto_reconnect == true)
                             {
+                                con.m_tcp_client.Close();
                                 con.m_tcp_client = new TcpClient { SendBufferSize = con.m_send_buff_size, ReceiveBufferSize = con.m_recv_buff_size };
                                 con.m_is_reconnect = true;
                                 AsyncCallback aCallback = new AsyncCallback(ConnectCallback);
@@ -144,19 +147,21 @@ namespace Network
                     m_log_text = string.Format("客户端 自动重连 发生异常！{0}", e.Message);
                     m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, m_log_target, m_log_flag);
                     // Any exception ends the reconnect thread for good. The flag is cleared
-                    // afterwards, so a later StartClient can start a new thread.
+                    // afterwards, unless a newer thread has taken over, so a later StartClient
+                    // can start a new thread.
                     break;
                 }
             }
-            m_auto_reconnect_running = false;
+            if (m_thread_auto_reconnect == System.Threading.Thread.CurrentThread)
+                m_auto_reconnect_running = false;
             m_logger.LogMulti(LogLevel.WARN, m_log_cate, "客户端 自动重连线程 退出！", m_log_target, m_log_flag);
         }
 
         private void ConnectCallback(IAsyncResult result)
         {
+            Connection ancc = result.AsyncState as Connection;
             try
             {
-                Connection ancc = result.AsyncState as Connection;
                 ancc.m_tcp_client.EndConnect(result);
 
                 ancc.InitReadWriteObject();
@@ -178,7 +183,7 @@ namespace Network
                 }
 
                 // The 1065 info event fires on both first connect and reconnect.
-                EventOnNetClientInfo(new NetClientInfo(1065, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1065, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
                 
                 // 持续读取数据
                 ancc.m_net_stream.BeginRead(ancc.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), ancc);
@@ -187,6 +192,11 @@ namespace Network
             {
                 m_log_text = string.Format("客户端 发起连接发生异常！{0}", e.Message);
                 m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
+
+                // 首次连接失败且自动重连：加入列表，由自动重连线程重试
+                if (ancc.m_is_reconnect == false && ancc.m_available == false && ancc.m_auto_reconnect == true)
+                    lock (m_connect_list)
+                        m_connect_list.Add(ancc);
             }
         }
 
@@ -253,7 +263,7 @@ namespace Network
 
                     ancc.m_available = false;
                     ancc.m_tcp_client.Close();
-                    EventOnNetClientInfo(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                    EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
                 }
             }
             catch (Exception e)
@@ -265,7 +275,7 @@ namespace Network
                 // what lets ThreadAutoReconnect find it and reconnect with a new TcpClient.
                 ancc.m_available = false;
                 ancc.m_tcp_client.Close();
-                EventOnNetClientInfo(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
             }
         }
 
@@ -284,12 +294,11 @@ namespace Network
                 ancc.m_buff_body_length += count;
 
                 // A message is delivered only once the accumulated length equals the size taken
-                // from the header. The data event always reports code 2, whatever m_code the
-                // header carried.
+                // from the header. The data event reports the code the header carried.
                 if (ancc.m_buff_body_length == ancc.m_read_body_length)
                 {
                     string str_ancc_data = System.Text.Encoding.UTF8.GetString(ancc.m_list_buff_body.ToArray());
-                    EventOnNetClientData(new NetClientData(ancc.m_node_type, 2, str_ancc_data));
+                    EventOnNetClientData?.Invoke(new NetClientData(ancc.m_node_type, ancc.m_code, str_ancc_data));
                     ancc.m_net_stream.BeginRead(ancc.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), ancc);
                 }
                 else if (ancc.m_buff_body_length < ancc.m_read_body_length)
@@ -311,7 +320,7 @@ namespace Network
 
                     ancc.m_available = false;
                     ancc.m_tcp_client.Close();
-                    EventOnNetClientInfo(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                    EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
                 }
             }
             catch (Exception e)
@@ -321,7 +330,7 @@ namespace Network
 
                 ancc.m_available = false;
                 ancc.m_tcp_client.Close();
-                EventOnNetClientInfo(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
             }
         }
 
@@ -402,8 +411,10 @@ namespace Network
                     // Blocks the caller, while it holds the connection lock, until
                     // WriteHeadCallback or a close signals the handle. A second sender on the same
                     // connection therefore waits, and the shared m_write_body_* fields are never
-                    // overwritten mid-send.
-                    connection.m_can_send_data.WaitOne(); // 等待数据发送完成
+                    // overwritten mid-send. Without the signal within 10 s the peer has stopped
+                    // reading, and the connection is closed as dropped.
+                    if (!connection.m_can_send_data.WaitOne(10000)) // 等待数据发送完成
+                        throw new Exception("数据发送超时。");
                 }
             }
             catch (Exception e)
@@ -413,7 +424,7 @@ namespace Network
 
                 connection.m_available = false;
                 connection.m_tcp_client.Close();
-                EventOnNetClientInfo(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
             }
         }
 
@@ -465,7 +476,7 @@ namespace Network
                 // Releases the sender blocked in SendData so it does not wait forever on a failed
                 // write.
                 connection.m_can_send_data.Set();
-                EventOnNetClientInfo(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
             }
         }
 
@@ -483,7 +494,7 @@ namespace Network
                     Connection connection = obj as Connection;
                     // Matches on the local endpoint string, which is unique per connection, since
                     // each connection has its own local port.
-                    if (end_point_l == connection.m_local_end_point.ToString())
+                    if (end_point_l == connection.m_local_end_point?.ToString())
                     {
                         return connection;
                     }
@@ -501,6 +512,7 @@ namespace Network
             if (connection != null)
             {
                 connection.m_available = false;
+                connection.m_auto_reconnect = false; // 不再自动重连
                 connection.m_tcp_client.Close();
                 // Releases any sender blocked in SendData on this connection.
                 connection.m_can_send_data.Set();

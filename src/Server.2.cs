@@ -50,7 +50,7 @@ namespace Network
         private ArrayList m_connect_list = new ArrayList();                 // 连接列表
         // connection end
 
-        private string m_log_text = "";                                     // 日志文本
+        [ThreadStatic] private static string m_log_text;                    // 日志文本（每个线程各自一份）
         private readonly string m_log_cate = "NET_SERVER";                  // 日志类别
         private readonly string m_log_flag = "S";                           // 日志标识
         private readonly byte m_log_target = 5;                             // 日志目标
@@ -211,7 +211,7 @@ namespace Network
                 }
 
                 // 向主线程推送 事件-接受连接请求
-                EventOnNetServerInfo(new NetServerInfo(1064, connection.m_node_type, connection.m_local_end_point.ToString(),
+                EventOnNetServerInfo?.Invoke(new NetServerInfo(1064, connection.m_node_type, connection.m_local_end_point.ToString(),
                     connection.m_remote_end_point.ToString()
                     ));
 
@@ -289,7 +289,7 @@ namespace Network
 
                         connection.m_available = false;
                         connection.m_tcp_client.Close();
-                        EventOnNetServerInfo(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
+                        EventOnNetServerInfo?.Invoke(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
                             connection.m_remote_end_point.ToString()
                             ));
                     }
@@ -302,7 +302,12 @@ namespace Network
 
                 connection.m_available = false;
                 connection.m_tcp_client.Close();
-                EventOnNetServerInfo(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
+                // 断开的连接移出连接列表
+                lock (m_connect_list)
+                {
+                    m_connect_list.Remove(connection);
+                }
+                EventOnNetServerInfo?.Invoke(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
                     connection.m_remote_end_point.ToString()
                     ));
             }
@@ -337,8 +342,8 @@ namespace Network
                     {
                         string body = Encoding.UTF8.GetString(connection.m_list_buff_body.ToArray());
                         // 向主线程推送 事件-收到数据
-                        EventOnNetServerData(new NetServerData(connection.m_node_type, 
-                            2, body));
+                        EventOnNetServerData?.Invoke(new NetServerData(connection.m_node_type, 
+                            connection.m_code, body));
                         // 重新读取数据头
                         connection.m_net_stream.BeginRead(connection.m_read_head_bytes, 0, 8, ReadHeadCallback, connection);
                     }
@@ -363,7 +368,7 @@ namespace Network
 
                         connection.m_available = false;
                         connection.m_tcp_client.Close();
-                        EventOnNetServerInfo(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
+                        EventOnNetServerInfo?.Invoke(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
                             connection.m_remote_end_point.ToString()
                             ));
                     }
@@ -376,7 +381,12 @@ namespace Network
 
                 connection.m_available = false;
                 connection.m_tcp_client.Close();
-                EventOnNetServerInfo(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
+                // 断开的连接移出连接列表
+                lock (m_connect_list)
+                {
+                    m_connect_list.Remove(connection);
+                }
+                EventOnNetServerInfo?.Invoke(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
                     connection.m_remote_end_point.ToString()
                     ));
             }
@@ -425,6 +435,7 @@ namespace Network
         /// <param name="data">数据</param>
         public void SendData(Connection connection, int type, int code, string data)
         {
+            if (connection == null) return;
             try
             {
                 // 加锁的对象只能是引用类型
@@ -456,8 +467,11 @@ namespace Network
                     AsyncCallback ac = new AsyncCallback(WriteHeadCallback);
                     connection.m_net_stream.BeginWrite(head.ToArray(), 0, 8, ac, connection);
 
-                    // 信号量使发送数据体保持安全
-                    connection.m_can_send_data.WaitOne();
+                    // 信号量使发送数据体保持安全；10 秒内未发送完成视为对端不再读取，按断开处理
+                    if (!connection.m_can_send_data.WaitOne(10000))
+                    {
+                        throw new Exception(string.Format("数据发送超时。"));
+                    }
                 }
             }
             catch (Exception ex)
@@ -467,7 +481,7 @@ namespace Network
 
                 connection.m_available = false;
                 connection.m_tcp_client.Close();
-                EventOnNetServerInfo(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
+                EventOnNetServerInfo?.Invoke(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
                     connection.m_remote_end_point.ToString()
                     ));
             }
@@ -521,7 +535,7 @@ namespace Network
                 connection.m_available = false;
                 connection.m_tcp_client.Close();
                 connection.m_can_send_data.Set();
-                EventOnNetServerInfo(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
+                EventOnNetServerInfo?.Invoke(new NetServerInfo(1068, connection.m_node_type, connection.m_local_end_point.ToString(),
                     connection.m_remote_end_point.ToString()
                     ));
             }

@@ -17,10 +17,11 @@ namespace Network.Tests
         public readonly Server m_server = new Server();
         public readonly BlockingCollection<NetServerInfo> m_infos = new BlockingCollection<NetServerInfo>();
         public readonly BlockingCollection<NetServerData> m_datas = new BlockingCollection<NetServerData>();
-        public readonly int m_port = Loopback.FreePort();
+        public readonly int m_port;
 
-        public TestServer()
+        public TestServer(int port = 0)
         {
+            m_port = port == 0 ? Loopback.FreePort() : port;
             m_server.EventOnNetServerInfo += m_infos.Add;
             m_server.EventOnNetServerData += m_datas.Add;
             m_server.StartServer("127.0.0.1", m_port, "SRV");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -82,6 +83,41 @@ namespace Network.Tests
 
             Assert.Null(server.m_server.GetConnect("127.0.0.1:1"));
             Assert.Null(client_a.m_client.GetConnect("127.0.0.1:1"));
+        }
+
+        [Fact]
+        public void ClientWithoutInfoHandler_StillReceives()
+        {
+            using TestServer server = new TestServer();
+            Client client = new Client();
+            BlockingCollection<NetClientData> datas = new BlockingCollection<NetClientData>();
+            client.EventOnNetClientData += datas.Add;
+            client.StartClient("127.0.0.1", server.m_port, "CLI");
+            try
+            {
+                Next(server.m_infos);
+                server.m_server.SendDataAll("no info handler");
+                Assert.Equal("no info handler", Next(datas).m_data);
+            }
+            finally
+            {
+                client.StopClient();
+            }
+        }
+
+        [Fact]
+        public void ServerSendDataAll_PeerNotReading_TimesOutAndDrops()
+        {
+            using TestServer server = new TestServer();
+            using TcpClient raw = new TcpClient { ReceiveBufferSize = 8192 };
+            raw.Connect(IPAddress.Loopback, server.m_port);
+            Next(server.m_infos);
+
+            Thread send = new Thread(() => server.m_server.SendDataAll(new string('x', 1000000)));
+            send.Start();
+
+            Assert.True(send.Join(15000), "SendDataAll blocked");
+            Assert.Equal(1068, Next(server.m_infos).m_info_type);
         }
     }
 
@@ -177,12 +213,26 @@ namespace Network.Tests
             using TestServer server = new TestServer();
             TestClient client = new TestClient(server.m_port);
             Next(client.m_infos);
-            Next(server.m_infos);
+            NetServerInfo server_info = Next(server.m_infos);
 
             client.Dispose();
 
             Assert.Equal(1068, Next(server.m_infos).m_info_type);
+            Assert.Null(server.m_server.GetConnect(server_info.m_end_point_r));
             None(server.m_infos, 7000);
+        }
+
+        [Fact]
+        public void ClientStopConnect_NoReconnect()
+        {
+            using TestServer server = new TestServer();
+            using TestClient client = new TestClient(server.m_port);
+            NetClientInfo client_info = Next(client.m_infos);
+
+            client.m_client.StopConnect(client.m_client.GetConnect(client_info.m_end_point_l));
+
+            Assert.Equal(1069, Next(client.m_infos).m_info_type);
+            None(client.m_infos, 7000);
         }
     }
 
@@ -231,10 +281,14 @@ namespace Network.Tests
         }
 
         [Fact]
-        public void StartClient_NoListener_RaisesNoInfo()
+        public void StartClient_NoListener_RaisesNoInfo_ThenConnectsOnceListening()
         {
-            using TestClient client = new TestClient(FreePort());
+            int port = FreePort();
+            using TestClient client = new TestClient(port);
             None(client.m_infos, 1000);
+
+            using TestServer server = new TestServer(port);
+            Assert.Equal(1065, Next(client.m_infos, 8000).m_info_type);
         }
 
         [Fact]
