@@ -193,8 +193,8 @@ namespace Network
                 m_log_text = string.Format("客户端 发起连接发生异常！{0}", e.Message);
                 m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
 
-                // 首次连接失败且自动重连：加入列表，由自动重连线程重试
-                if (ancc.m_is_reconnect == false && ancc.m_available == false && ancc.m_auto_reconnect == true)
+                // 首次连接未建立且自动重连：加入列表，由自动重连线程重试
+                if (ancc.m_is_reconnect == false && ancc.m_net_stream == null && ancc.m_auto_reconnect == true)
                     lock (m_connect_list)
                         m_connect_list.Add(ancc);
             }
