@@ -159,34 +159,34 @@ namespace Network
 
         private void ConnectCallback(IAsyncResult result)
         {
-            Connection ancc = result.AsyncState as Connection;
+            Connection connection = result.AsyncState as Connection;
             try
             {
-                ancc.m_tcp_client.EndConnect(result);
+                connection.m_tcp_client.EndConnect(result);
 
-                ancc.InitReadWriteObject();
+                connection.InitReadWriteObject();
 
                 // First-time connections are added to the list here. Reconnects are already in the
                 // list and only have their flag reset.
-                if (ancc.m_is_reconnect == false)
+                if (connection.m_is_reconnect == false)
                 {
                     lock (m_connect_list)
-                        m_connect_list.Add(ancc);
-                    m_log_text = string.Format("客户端 发起连接：{0} <-- {1}", ancc.m_local_end_point, ancc.m_remote_end_point);
+                        m_connect_list.Add(connection);
+                    m_log_text = string.Format("客户端 发起连接：{0} <-- {1}", connection.m_local_end_point, connection.m_remote_end_point);
                     m_logger.LogMulti(LogLevel.INFO, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
                 }
                 else
                 {
-                    ancc.m_is_reconnect = false;
-                    m_log_text = string.Format("客户端 发起重连：{0} <-- {1}", ancc.m_local_end_point, ancc.m_remote_end_point);
+                    connection.m_is_reconnect = false;
+                    m_log_text = string.Format("客户端 发起重连：{0} <-- {1}", connection.m_local_end_point, connection.m_remote_end_point);
                     m_logger.LogMulti(LogLevel.INFO, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
                 }
 
                 // The 1065 info event fires on both first connect and reconnect.
-                EventOnNetClientInfo?.Invoke(new NetClientInfo(1065, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1065, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
                 
                 // 持续读取数据
-                ancc.m_net_stream.BeginRead(ancc.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), ancc);
+                connection.m_net_stream.BeginRead(connection.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), connection);
             }
             catch (Exception e)
             {
@@ -194,143 +194,143 @@ namespace Network
                 m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
 
                 // 首次连接未建立且自动重连：加入列表，由自动重连线程重试
-                if (ancc.m_is_reconnect == false && ancc.m_net_stream == null && ancc.m_auto_reconnect == true)
+                if (connection.m_is_reconnect == false && connection.m_net_stream == null && connection.m_auto_reconnect == true)
                     lock (m_connect_list)
-                        m_connect_list.Add(ancc);
+                        m_connect_list.Add(connection);
             }
         }
 
         private void ReadHeadCallback(IAsyncResult result)
         {
-            Connection ancc = result.AsyncState as Connection;
+            Connection connection = result.AsyncState as Connection;
             try
             {
-                int count = ancc.m_net_stream.EndRead(result);
+                int count = connection.m_net_stream.EndRead(result);
                 // A zero-byte read means the peer closed the link. Throwing sends this into the
                 // common disconnect path below, which marks the connection unavailable so the
                 // reconnect loop can pick it up.
                 if (count == 0)
                     throw new Exception(string.Format("连接被动关闭。"));
 
-                ancc.m_read_head_offset += count;
+                connection.m_read_head_offset += count;
                 // A read may return fewer than 8 bytes, so the header is completed across several
                 // reads by advancing the offset within the same 8-byte array.
-                if (ancc.m_read_head_offset < 8)
+                if (connection.m_read_head_offset < 8)
                 {
-                    int length = 8 - ancc.m_read_head_offset;
-                    ancc.m_net_stream.BeginRead(ancc.m_read_head_bytes, ancc.m_read_head_offset, length, new AsyncCallback(ReadHeadCallback), ancc);
+                    int length = 8 - connection.m_read_head_offset;
+                    connection.m_net_stream.BeginRead(connection.m_read_head_bytes, connection.m_read_head_offset, length, new AsyncCallback(ReadHeadCallback), connection);
                 }
-                else if (ancc.m_read_head_offset == 8)
+                else if (connection.m_read_head_offset == 8)
                 {
-                    ancc.m_read_head_offset = 0;
-                    ancc.m_type = Convert.ToInt32(System.Text.Encoding.UTF8.GetString(ancc.m_read_head_bytes, 0, 1), 16);
-                    ancc.m_code = Convert.ToInt32(System.Text.Encoding.UTF8.GetString(ancc.m_read_head_bytes, 1, 1), 16);
+                    connection.m_read_head_offset = 0;
+                    connection.m_type = Convert.ToInt32(System.Text.Encoding.UTF8.GetString(connection.m_read_head_bytes, 0, 1), 16);
+                    connection.m_code = Convert.ToInt32(System.Text.Encoding.UTF8.GetString(connection.m_read_head_bytes, 1, 1), 16);
                     // Header layout is 8 ASCII hex characters: one for type, one for code, six for
                     // body size, zero-padded on the right. Example: type 8, code 2, body of 300
                     // bytes arrives as "8212c\0\0\0", and stripping the NULs gives size 0x12c =
                     // 300. The sender writes them in this same order.
-                    ancc.m_size = Convert.ToInt32(System.Text.Encoding.UTF8.GetString(ancc.m_read_head_bytes, 2, 6).Replace("\0", null), 16);
+                    connection.m_size = Convert.ToInt32(System.Text.Encoding.UTF8.GetString(connection.m_read_head_bytes, 2, 6).Replace("\0", null), 16);
 
-                    if (ancc.m_size > 0)
+                    if (connection.m_size > 0)
                     {
-                        ancc.m_buff_body_length = 0;
-                        ancc.m_list_buff_body.Clear();
+                        connection.m_buff_body_length = 0;
+                        connection.m_list_buff_body.Clear();
 
-                        ancc.m_read_body_length = ancc.m_size;
+                        connection.m_read_body_length = connection.m_size;
                         // Reads are capped at ReceiveBufferSize, because m_read_body_bytes was
                         // sized from it in InitReadWriteObject. Reading more would overrun the
                         // array.
-                        if (ancc.m_size < ancc.m_tcp_client.ReceiveBufferSize)
+                        if (connection.m_size < connection.m_tcp_client.ReceiveBufferSize)
                         {
-                            ancc.m_net_stream.BeginRead(ancc.m_read_body_bytes, 0, ancc.m_size, new AsyncCallback(ReadBodyCallback), ancc);
+                            connection.m_net_stream.BeginRead(connection.m_read_body_bytes, 0, connection.m_size, new AsyncCallback(ReadBodyCallback), connection);
                         }
                         else
                         {
-                            ancc.m_net_stream.BeginRead(ancc.m_read_body_bytes, 0, ancc.m_tcp_client.ReceiveBufferSize, new AsyncCallback(ReadBodyCallback), ancc);
+                            connection.m_net_stream.BeginRead(connection.m_read_body_bytes, 0, connection.m_tcp_client.ReceiveBufferSize, new AsyncCallback(ReadBodyCallback), connection);
                         }
                     }
                     else
                     {
                         // A zero-size body has no payload to read, so the loop goes straight back
                         // to the next header.
-                        ancc.m_net_stream.BeginRead(ancc.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), ancc);
+                        connection.m_net_stream.BeginRead(connection.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), connection);
                     }
                 }
                 else
                 {
-                    m_log_text = string.Format("客户端 HEAD 数据读取错误！{0}：{1} > {2}", ancc.m_remote_end_point, ancc.m_read_head_offset, 8);
+                    m_log_text = string.Format("客户端 HEAD 数据读取错误！{0}：{1} > {2}", connection.m_remote_end_point, connection.m_read_head_offset, 8);
                     m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
 
-                    ancc.m_available = false;
-                    ancc.m_tcp_client.Close();
-                    EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                    connection.m_available = false;
+                    connection.m_tcp_client.Close();
+                    EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
                 }
             }
             catch (Exception e)
             {
-                m_log_text = string.Format("客户端 HEAD 数据读取发生异常！{0}：{1}", ancc.m_remote_end_point, e.Message);
+                m_log_text = string.Format("客户端 HEAD 数据读取发生异常！{0}：{1}", connection.m_remote_end_point, e.Message);
                 m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
 
                 // Marking the connection unavailable, rather than removing it from the list, is
                 // what lets ThreadAutoReconnect find it and reconnect with a new TcpClient.
-                ancc.m_available = false;
-                ancc.m_tcp_client.Close();
-                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                connection.m_available = false;
+                connection.m_tcp_client.Close();
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
             }
         }
 
         private void ReadBodyCallback(IAsyncResult result)
         {
-            Connection ancc = result.AsyncState as Connection;
+            Connection connection = result.AsyncState as Connection;
             try
             {
-                int count = ancc.m_net_stream.EndRead(result);
+                int count = connection.m_net_stream.EndRead(result);
                 if (count == 0)
                     throw new Exception(string.Format("连接被动关闭。"));
 
                 // Only the first count bytes of the reusable read buffer are valid in this pass,
                 // and they are appended to the accumulator.
-                ancc.m_list_buff_body.AddRange(ancc.m_read_body_bytes.Take(count));
-                ancc.m_buff_body_length += count;
+                connection.m_list_buff_body.AddRange(connection.m_read_body_bytes.Take(count));
+                connection.m_buff_body_length += count;
 
                 // A message is delivered only once the accumulated length equals the size taken
                 // from the header. The data event reports the code the header carried.
-                if (ancc.m_buff_body_length == ancc.m_read_body_length)
+                if (connection.m_buff_body_length == connection.m_read_body_length)
                 {
-                    string str_ancc_data = System.Text.Encoding.UTF8.GetString(ancc.m_list_buff_body.ToArray());
-                    EventOnNetClientData?.Invoke(new NetClientData(ancc.m_node_type, ancc.m_code, str_ancc_data));
-                    ancc.m_net_stream.BeginRead(ancc.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), ancc);
+                    string body = System.Text.Encoding.UTF8.GetString(connection.m_list_buff_body.ToArray());
+                    EventOnNetClientData?.Invoke(new NetClientData(connection.m_node_type, connection.m_code, body));
+                    connection.m_net_stream.BeginRead(connection.m_read_head_bytes, 0, 8, new AsyncCallback(ReadHeadCallback), connection);
                 }
-                else if (ancc.m_buff_body_length < ancc.m_read_body_length)
+                else if (connection.m_buff_body_length < connection.m_read_body_length)
                 {
-                    int length = ancc.m_read_body_length - ancc.m_buff_body_length;
-                    if (length < ancc.m_tcp_client.ReceiveBufferSize)
+                    int length = connection.m_read_body_length - connection.m_buff_body_length;
+                    if (length < connection.m_tcp_client.ReceiveBufferSize)
                     {
-                        ancc.m_net_stream.BeginRead(ancc.m_read_body_bytes, 0, length, new AsyncCallback(ReadBodyCallback), ancc);
+                        connection.m_net_stream.BeginRead(connection.m_read_body_bytes, 0, length, new AsyncCallback(ReadBodyCallback), connection);
                     }
                     else
                     {
-                        ancc.m_net_stream.BeginRead(ancc.m_read_body_bytes, 0, ancc.m_tcp_client.ReceiveBufferSize, new AsyncCallback(ReadBodyCallback), ancc);
+                        connection.m_net_stream.BeginRead(connection.m_read_body_bytes, 0, connection.m_tcp_client.ReceiveBufferSize, new AsyncCallback(ReadBodyCallback), connection);
                     }
                 }
                 else
                 {
-                    m_log_text = string.Format("客户端 BODY 数据读取错误！{0}：{1} > {2}", ancc.m_remote_end_point, ancc.m_buff_body_length, ancc.m_read_body_length);
+                    m_log_text = string.Format("客户端 BODY 数据读取错误！{0}：{1} > {2}", connection.m_remote_end_point, connection.m_buff_body_length, connection.m_read_body_length);
                     m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
 
-                    ancc.m_available = false;
-                    ancc.m_tcp_client.Close();
-                    EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                    connection.m_available = false;
+                    connection.m_tcp_client.Close();
+                    EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
                 }
             }
             catch (Exception e)
             {
-                m_log_text = string.Format("客户端 BODY 数据读取发生异常！{0}：{1}", ancc.m_remote_end_point, e.Message);
+                m_log_text = string.Format("客户端 BODY 数据读取发生异常！{0}：{1}", connection.m_remote_end_point, e.Message);
                 m_logger.LogMulti(LogLevel.ERR, m_log_cate, m_log_text, this.m_log_target, m_log_flag);
 
-                ancc.m_available = false;
-                ancc.m_tcp_client.Close();
-                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, ancc.m_node_type, ancc.m_local_end_point.ToString(), ancc.m_remote_end_point.ToString()));
+                connection.m_available = false;
+                connection.m_tcp_client.Close();
+                EventOnNetClientInfo?.Invoke(new NetClientInfo(1069, connection.m_node_type, connection.m_local_end_point.ToString(), connection.m_remote_end_point.ToString()));
             }
         }
 
