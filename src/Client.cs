@@ -210,7 +210,7 @@ namespace Network
                 // common disconnect path below, which marks the connection unavailable so the
                 // reconnect loop can pick it up.
                 if (count == 0)
-                    throw new Exception(string.Format("连接被动关闭。"));
+                    throw new Exception("连接被动关闭。");
 
                 connection.m_read_head_offset += count;
                 // A read may return fewer than 8 bytes, so the header is completed across several
@@ -286,7 +286,7 @@ namespace Network
             {
                 int count = connection.m_net_stream.EndRead(result);
                 if (count == 0)
-                    throw new Exception(string.Format("连接被动关闭。"));
+                    throw new Exception("连接被动关闭。");
 
                 // Only the first count bytes of the reusable read buffer are valid in this pass,
                 // and they are appended to the accumulator.
@@ -379,20 +379,17 @@ namespace Network
                     // WaitOne would return at once from the previous Set.
                     connection.m_can_send_data.Reset();
 
-                    byte[] byte_type = new byte[1];
-                    byte[] byte_code = new byte[1];
+                    byte[] byte_type = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(type, 16));
+                    byte[] byte_code = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(code, 16));
                     byte[] byte_size = new byte[6];
-
-                    byte_type = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(type, 16));
-                    byte_code = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(code, 16));
 
                     int size = System.Text.Encoding.UTF8.GetByteCount(data);
                     // The size is written as hex text into a 6-byte field, so a body longer than
                     // 0xFFFFFF bytes (16,777,215) would need more than six characters and overflow
                     // the field. Type and code likewise must stay below 16 to fit one hex
                     // character each.
-                    byte[] nsb = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(size, 16));
-                    Buffer.BlockCopy(nsb, 0, byte_size, 0, nsb.Length);
+                    byte[] byte_send_size = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(size, 16));
+                    Buffer.BlockCopy(byte_send_size, 0, byte_size, 0, byte_send_size.Length);
 
                     List<byte> list = new List<byte>();
                     list.AddRange(byte_type);

@@ -240,15 +240,15 @@ namespace Network
                 int count = connection.m_net_stream.EndRead(result);
                 if (count == 0)
                 {
-                    throw new Exception(string.Format("连接被动关闭。"));
+                    throw new Exception("连接被动关闭。");
                 }
                 else
                 {
                     connection.m_read_head_offset = connection.m_read_head_offset + count;
                     if (connection.m_read_head_offset < 8)
                     {
-                        int left_body_length = 8 - connection.m_read_head_offset;
-                        connection.m_net_stream.BeginRead(connection.m_read_head_bytes, connection.m_read_head_offset, left_body_length, ReadHeadCallback, connection);
+                        int left_head_length = 8 - connection.m_read_head_offset;
+                        connection.m_net_stream.BeginRead(connection.m_read_head_bytes, connection.m_read_head_offset, left_head_length, ReadHeadCallback, connection);
                     }
                     else if (connection.m_read_head_offset == 8)
                     {
@@ -256,7 +256,7 @@ namespace Network
 
                         connection.m_type = Convert.ToInt32(Encoding.UTF8.GetString(connection.m_read_head_bytes, 0, 1), 16);
                         connection.m_code = Convert.ToInt32(Encoding.UTF8.GetString(connection.m_read_head_bytes, 1, 1), 16);
-                        connection.m_size = Convert.ToInt32(Encoding.UTF8.GetString(connection.m_read_head_bytes, 1 + 1, 6).Replace("\0", null), 16);
+                        connection.m_size = Convert.ToInt32(Encoding.UTF8.GetString(connection.m_read_head_bytes, 2, 6).Replace("\0", null), 16);
 
                         // 包含 BODY
                         if (connection.m_size > 0)
@@ -329,7 +329,7 @@ namespace Network
                 int count = connection.m_net_stream.EndRead(result);
                 if (count == 0)
                 {
-                    throw new Exception(string.Format("连接被动关闭。"));
+                    throw new Exception("连接被动关闭。");
                 }
                 else
                 {
@@ -444,12 +444,10 @@ namespace Network
                     connection.m_can_send_data.Reset();
 
                     // 组成 HEAD 的字节流 1-1-6
-                    byte[] bytes_type = new byte[1];
-                    byte[] bytes_code = new byte[1];
+                    byte[] bytes_type = Encoding.UTF8.GetBytes(Convert.ToString(type, 16));
+                    byte[] bytes_code = Encoding.UTF8.GetBytes(Convert.ToString(code, 16));
                     byte[] bytes_size = new byte[6];
 
-                    bytes_type = Encoding.UTF8.GetBytes(Convert.ToString(type, 16));
-                    bytes_code = Encoding.UTF8.GetBytes(Convert.ToString(code, 16));
                     int send_size = Encoding.UTF8.GetByteCount(data);
                     // 设置发送的buff中的长度信息
                     byte[] bytes_send_size = Encoding.UTF8.GetBytes(Convert.ToString(send_size, 16));
@@ -470,7 +468,7 @@ namespace Network
                     // 信号量使发送数据体保持安全；10 秒内未发送完成视为对端不再读取，按断开处理
                     if (!connection.m_can_send_data.WaitOne(10000))
                     {
-                        throw new Exception(string.Format("数据发送超时。"));
+                        throw new Exception("数据发送超时。");
                     }
                 }
             }
