@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using SysLog;
-
 namespace Network
 {
     /// <summary>
