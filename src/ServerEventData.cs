@@ -1,8 +1,8 @@
 namespace Network
 {
     /// <summary>
-    /// Carries server-side connection events, using info types 1001 to 1005 as listed on
-    /// m_info_type. The client uses 1065 to 1069 instead.
+    /// Server info event payload. The server raises 1064 when it accepts a client and 1068 when a
+    /// connection is closed or dropped; the client raises 1065 and 1069.
     /// </summary>
     public class NetServerInfo
     {
